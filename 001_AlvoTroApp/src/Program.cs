@@ -1,0 +1,50 @@
+using Avalonia;
+using AlvoTro.Core.Manifest;
+
+namespace AlvoTro.App;
+
+public static class Program
+{
+    /// <summary>
+    /// The command-line switch that asks the application to unregister; with it the
+    /// desktop lifetime is not started.
+    /// </summary>
+    public const string UnregisterSwitch = "--unregister";
+
+    /// <summary>
+    /// The application's entry point.
+    /// </summary>
+    /// <param name="args">The options the launcher — or a double-click or a shortcut — passed.</param>
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        ArgumentNullException.ThrowIfNull(args);
+
+        // With the unregister switch, the desktop lifetime is never started; only the simulator
+        // start without the roots panel runs.
+        if (args.Contains(UnregisterSwitch))
+        {
+            App.StartWithSimulator(hostRootsPanel: false);
+        }
+        else
+        {
+            BuildAvaloniaApp()
+                .StartWithClassicDesktopLifetime(args);
+        }
+    }
+
+    /// <summary>
+    /// Builds the Avalonia application.
+    /// </summary>
+    /// <returns>The Avalonia application builder.</returns>
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        // Inter font and trace logging are configured on the builder before any lifetime is
+        // started from it.
+        return AppBuilder
+            .Configure<App>()
+            .UsePlatformDetect()
+            .WithInterFont()
+            .LogToTrace();
+    }
+}
