@@ -7,5 +7,5 @@ public interface IUpdateEngine
     /// </summary>
     event Action<string>? Downloaded;
     Task CheckAsync(string feed, CancellationToken cancel = default);
-    void Install(bool restart);
+    void Install(bool relaunch);
 }
