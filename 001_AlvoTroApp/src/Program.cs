@@ -1,5 +1,4 @@
 using Avalonia;
-using AlvoTro.Core.Manifest;
 
 namespace AlvoTro.App;
 

@@ -232,8 +232,8 @@ public sealed class BridgeView : UserControl
         string line = plugin.State switch
         {
             Any2GsxPluginState.NoAny2Gsx => "Any2GSX is not installed.",
-            Any2GsxPluginState.WrongFenixPlugin => "The Fenix plugin of Any2GSX (FNX.A320) is not installed: this one runs it.",
-            Any2GsxPluginState.Absent => "Not installed.",
+            Any2GsxPluginState.NoFenixPlugin => "The Fenix plugin of Any2GSX (FNX.A320) is not installed: this one runs it.",
+            Any2GsxPluginState.NotInstalled => "Not installed.",
             _ => $"Installed in {plugin.Folder}.\nIn Any2GSX, give the profile of the Fenix the plugin AlvoTro.FNX.A320; it keeps the settings of FNX.A320.",
         };
         // A problem, when there is one, is added beneath whatever state is shown.

@@ -142,6 +142,31 @@ public class TriplePressureIndicator : Control {
     return new Size(e, e);
   }
 
+  /// <summary>The face, scales, bands, ticks and numerals, then the hands, fitted into the control
+  /// with the design box's corner at <see cref="DesignOrigin"/>.</summary>
+  public override void Render(DrawingContext context) {
+    double scale = Math.Min(Bounds.Width, Bounds.Height) / DesignSize;
+    Matrix transform = Matrix.CreateTranslation(-DesignOrigin.X, -DesignOrigin.Y) * Matrix.CreateScale(scale, scale);
+    using(context.PushTransform(transform)) {
+      context.DrawRectangle(FaceBrush, null, new Rect(DesignOrigin, new Size(DesignSize, DesignSize)));
+      context.DrawGeometry(null, ScalePen, ScaleGeometry);
+      context.DrawGeometry(null, GreenBandPen, GreenBandGeometry);
+      context.DrawGeometry(null, TickPen, TickGeometry);
+      // Numerals in thousands of psi, inside each scale's ends.
+      DrawText(context, "0", PointAt(AccumulatorDial.Pivot, AccumulatorDial.Scale.AngleAt(0), AccumulatorDial.ScaleRadius - 10), 8, NumeralTypeface);
+      DrawText(context, "4", PointAt(AccumulatorDial.Pivot, AccumulatorDial.Scale.AngleAt(4000), AccumulatorDial.ScaleRadius - 10), 8, NumeralTypeface);
+      foreach(Dial dial in BrakeDials) {
+        for(int thousands = 0; thousands <= 3; thousands++) {
+          DrawText(context, thousands.ToString(CultureInfo.InvariantCulture),
+            PointAt(dial.Pivot, dial.Scale.AngleAt(thousands * 1000), dial.ScaleRadius - 9), 7, NumeralTypeface);
+        }
+      }
+      DrawNeedle(context, AccumulatorDial, AccumulatorPsi);
+      DrawNeedle(context, LeftBrakeDial, LeftBrakePsi);
+      DrawNeedle(context, RightBrakeDial, RightBrakePsi);
+    }
+  }
+
   /// <summary>Draws one dial's hand about its pivot, or nothing when there is no reading to point
   /// it at.</summary>
   private static void DrawNeedle(DrawingContext context, Dial dial, double? psi) {
