@@ -18,6 +18,8 @@ public sealed class PanelWindow : Window
     private readonly TriplePressureMapping _mapping;
     private readonly ISimSource _source;
     private readonly Func<IReadOnlyList<PanelBounds>> _screens;
+    // True while the settings are put on the window, whose own moves and resizes are then not news.
+    private bool _applying;
 
     public PanelWindow(ProfilePanel panel, TriplePressureMapping mapping, ISimSource source, Func<IReadOnlyList<PanelBounds>>? screens)
     {
@@ -80,12 +82,14 @@ public sealed class PanelWindow : Window
 
     private void Apply()
     {
+        _applying = true;
         Position = new PixelPoint((int)Math.Round(Settings.Left), (int)Math.Round(Settings.Top));
         Width = Settings.Width;
         Height = Settings.Height;
         Topmost = Settings.AlwaysOnTop;
         SystemDecorations = Settings.HideTitleBar ? SystemDecorations.None : SystemDecorations.Full;
         CanResize = !Settings.Locked;
+        _applying = false;
     }
 
     /// <summary>Arrows move the panel, Alt+arrows resize it, by 1 pixel or 10 with Shift.</summary>
@@ -103,6 +107,7 @@ public sealed class PanelWindow : Window
 
     private void Follow()
     {
+        if (_applying) return;
         PanelBounds now = new(Position.Y, Position.X, ClientSize.Width, ClientSize.Height);
         var known = Settings.Bounds;
         if (Math.Abs(now.Left - known.Left) >= 0.5 || Math.Abs(now.Top - known.Top) >= 0.5 || now.Width != known.Width || now.Height != known.Height) Place(now);
