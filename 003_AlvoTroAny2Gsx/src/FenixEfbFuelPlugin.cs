@@ -15,7 +15,7 @@ public sealed class FenixEfbFuelPlugin : AppPlugin
     public const string PluginId = "AlvoTro.FNX.A320";
 
     private const string StockAssembly = "FenixCeoPlugin";
-    private const string AircraftAssembly = "ZalveBex.Aircraft";
+    private const string AircraftAssembly = "AlvoTroFenix.Aircraft";
     private const string AircraftType = "AlvoTro.Any2Gsx.EfbFuelFenix";
 
     private static int s_resolves;
