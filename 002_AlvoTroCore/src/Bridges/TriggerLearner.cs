@@ -7,7 +7,7 @@ namespace AlvoTro.Core.Bridges;
 public sealed class TriggerLearner
 {
     public const int VJoyVendor = 0x1234;
-    public const int VJoyProduct = 0xBEEF;
+    public const int VJoyProduct = 0xBEAD;
 
     /// <summary>
     /// Merged button masks from the previous poll, keyed by vendor and product. Identical devices
