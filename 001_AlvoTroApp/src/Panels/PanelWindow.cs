@@ -48,6 +48,10 @@ public sealed class PanelWindow : Window
             if (!Settings.Locked && e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) BeginMoveDrag(e);
         };
         KeyDown += OnKeyDown;
+        // The gauge takes no focus, so the window takes it: the keys would otherwise go to whatever
+        // had the focus in another window.
+        Focusable = true;
+        Activated += (_, _) => Focus();
         // A move or resize by the window manager or a drag is taken as the new place.
         PositionChanged += (_, _) => Follow();
         Resized += (_, _) => Follow();
