@@ -31,9 +31,10 @@ public sealed class PanelWindow : Window
         _mapping = mapping;
         _source = source;
         _screens = screens ?? (() => [.. Screens.All.Select(s => new PanelBounds(s.WorkingArea.Y, s.WorkingArea.X, s.WorkingArea.Width, s.WorkingArea.Height))]);
-        Gauge = GaugeCatalogue.All.First(gauge => gauge.Id == panel.GaugeId).Create();
+        var gauge = GaugeCatalogue.All.First(gauge => gauge.Id == panel.GaugeId);
+        Gauge = gauge.Create();
         Content = Gauge;
-        Title = GaugeCatalogue.All.First(gauge => gauge.Id == panel.GaugeId).Name;
+        Title = gauge.Name;
         WindowStartupLocation = WindowStartupLocation.Manual;
         ShowInTaskbar = false;
         Apply();
