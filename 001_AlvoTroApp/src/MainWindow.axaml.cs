@@ -41,8 +41,7 @@ public partial class MainWindow : Window
         }
 
         ShowUpdate(new UpdateState(AppVersion.Current, null, false));
-        ConnectedScreens = () => (IReadOnlyList<PanelBounds>)
-            [.. Screens.All.Select(s => new PanelBounds(s.WorkingArea.Y, s.WorkingArea.X, s.WorkingArea.Width, s.WorkingArea.Height))];
+        ConnectedScreens = () => PanelWindow.WorkingAreas(Screens);
         // A local function, so the same delegate can be unsubscribed when the window closes. The
         // status is always posted, because the source may raise StateChanged on another thread.
         void onStateChanged(object? sender, EventArgs e) => Dispatcher.UIThread.Post(UpdateStatus);

@@ -30,7 +30,7 @@ public sealed class PanelWindow : Window
         Settings = panel.Settings;
         _mapping = mapping;
         _source = source;
-        _screens = screens ?? (() => [.. Screens.All.Select(s => new PanelBounds(s.WorkingArea.Y, s.WorkingArea.X, s.WorkingArea.Width, s.WorkingArea.Height))]);
+        _screens = screens ?? (() => WorkingAreas(Screens));
         var gauge = GaugeCatalogue.All.First(gauge => gauge.Id == panel.GaugeId);
         Gauge = gauge.Create();
         Content = Gauge;
@@ -68,6 +68,10 @@ public sealed class PanelWindow : Window
 
     /// <summary>Raised after <see cref="Settings"/> changed.</summary>
     public event EventHandler? SettingsChanged;
+
+    /// <summary>The usable part of each screen the operating system sees now.</summary>
+    public static IReadOnlyList<PanelBounds> WorkingAreas(Screens screens) =>
+        [.. screens.All.Select(s => new PanelBounds(s.WorkingArea.Y, s.WorkingArea.X, s.WorkingArea.Width, s.WorkingArea.Height))];
 
     /// <summary>Changes how the window behaves, as the profiles tab asks.</summary>
     public void SetOptions(bool hideTitleBar, bool alwaysOnTop, bool locked)
