@@ -1,3 +1,6 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using AlvoTro.App;
 using AlvoTro.App.Tray;
@@ -55,5 +58,44 @@ public class StartTests
         tray.Quit();
         Assert.True(closed);
         Assert.True(shutdown);
+    }
+
+    [AvaloniaFact]
+    public void WithoutATrayQuitEndsTheProgramOnce()
+    {
+        using var folder = new TempFolder();
+        var saved = new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME", "DBUS_SESSION_BUS_ADDRESS" }
+            .ToDictionary(name => name, Environment.GetEnvironmentVariable);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder.File("config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder.File("data"));
+        Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", "");
+        using var desktop = new ClassicDesktopStyleApplicationLifetime { Args = ["--simulated"] };
+        // The program's own start, on a lifetime of its own beside the headless one.
+        var app = new App.App { ApplicationLifetime = desktop };
+        // What the lifetime's own start does, so that it follows the windows closing.
+        typeof(ClassicDesktopStyleApplicationLifetime).GetMethod("SubscribeGlobalEvents", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(desktop, null);
+        try
+        {
+            app.OnFrameworkInitializationCompleted();
+            var exits = 0;
+            desktop.Exit += (_, _) => exits++;
+            desktop.MainWindow!.Show();
+
+            // The tray's Quit, as "Restart to update" and the simulator's closing ask for it.
+            var quit = (NativeMenuItem)TrayIcon.GetIcons(app)![0].Menu!.Items[1];
+            quit.Command!.Execute(null);
+
+            Assert.Equal(1, exits);
+            // The single instance was let go: a new start is the first again.
+            using var next = SingleInstance.TryStart("AlvoTro", () => { });
+            Assert.NotNull(next);
+        }
+        finally
+        {
+            foreach (var (name, value) in saved)
+            {
+                Environment.SetEnvironmentVariable(name, value);
+            }
+        }
     }
 }
