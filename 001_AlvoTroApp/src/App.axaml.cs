@@ -81,9 +81,9 @@ public partial class App : Application
         host.FuelPlugin.Apply(settings.FenixEfbFuel);
 
         var trayAvailable = TrayController.IsTrayAvailable();
-        // Without a tray, Quit's closing of the main window has already ended the program.
-        var ended = false;
-        tray = new TrayController(window, trayAvailable, startInTray: args.Contains(TraySwitch), () => { if (!ended) desktop.Shutdown(); });
+        // Without a tray, Quit's closing of the main window ends the program by itself; asked again,
+        // the ending would run twice.
+        tray = new TrayController(window, trayAvailable, startInTray: args.Contains(TraySwitch), trayAvailable ? () => desktop.Shutdown() : null);
         TrayIcon.SetIcons(this, [tray.Icon]);
         // With a tray, closing the window hides it and the program lives on until Quit.
         desktop.ShutdownMode = trayAvailable ? ShutdownMode.OnExplicitShutdown : ShutdownMode.OnMainWindowClose;
@@ -107,7 +107,6 @@ public partial class App : Application
         };
         desktop.Exit += (_, _) =>
         {
-            ended = true;
             // A restart has already started the installer.
             if (!restarting) updates.Quit();
             host.Dispose();
