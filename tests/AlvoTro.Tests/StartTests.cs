@@ -15,29 +15,18 @@ public class StartTests
     public void TheSimulatorStartsTheProgramUntilItUnregisters()
     {
         using var folder = new TempFolder();
-        var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder.File("config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder.File("data"));
-        try
-        {
-            var simulator = Directory.CreateDirectory(folder.File("config/Microsoft Flight Simulator 2024")).FullName;
-            var list = Path.Combine(simulator, "exe.xml");
+        using var _ = new EnvironmentScope(("XDG_CONFIG_HOME", folder.File("config")), ("XDG_DATA_HOME", folder.File("data")));
+        var simulator = Directory.CreateDirectory(folder.File("config/Microsoft Flight Simulator 2024")).FullName;
+        var list = Path.Combine(simulator, "exe.xml");
 
-            App.App.StartWithSimulator(true);
-            Assert.True(ExeXml.IsRegistered(File.ReadAllText(list)));
-            Assert.Contains($"<Path>{Environment.ProcessPath}</Path>", File.ReadAllText(list));
-            // The store build is not installed: its folder is not made.
-            Assert.False(Directory.Exists(folder.File("data/Packages")));
+        App.App.StartWithSimulator(true);
+        Assert.True(ExeXml.IsRegistered(File.ReadAllText(list)));
+        Assert.Contains($"<Path>{Environment.ProcessPath}</Path>", File.ReadAllText(list));
+        // The store build is not installed: its folder is not made.
+        Assert.False(Directory.Exists(folder.File("data/Packages")));
 
-            App.App.StartWithSimulator(false);
-            Assert.False(ExeXml.IsRegistered(File.ReadAllText(list)));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        }
+        App.App.StartWithSimulator(false);
+        Assert.False(ExeXml.IsRegistered(File.ReadAllText(list)));
     }
 
     [AvaloniaFact]
@@ -64,38 +53,25 @@ public class StartTests
     public void WithoutATrayQuitEndsTheProgramOnce()
     {
         using var folder = new TempFolder();
-        var saved = new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME", "DBUS_SESSION_BUS_ADDRESS" }
-            .ToDictionary(name => name, Environment.GetEnvironmentVariable);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder.File("config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder.File("data"));
-        Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", "");
+        // No session bus: no tray.
+        using var _ = new EnvironmentScope(("XDG_CONFIG_HOME", folder.File("config")), ("XDG_DATA_HOME", folder.File("data")), ("DBUS_SESSION_BUS_ADDRESS", ""));
         using var desktop = new ClassicDesktopStyleApplicationLifetime { Args = ["--simulated"] };
         // The program's own start, on a lifetime of its own beside the headless one.
         var app = new App.App { ApplicationLifetime = desktop };
         // What the lifetime's own start does, so that it follows the windows closing.
         typeof(ClassicDesktopStyleApplicationLifetime).GetMethod("SubscribeGlobalEvents", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(desktop, null);
-        try
-        {
-            app.OnFrameworkInitializationCompleted();
-            var exits = 0;
-            desktop.Exit += (_, _) => exits++;
-            desktop.MainWindow!.Show();
+        app.OnFrameworkInitializationCompleted();
+        var exits = 0;
+        desktop.Exit += (_, _) => exits++;
+        desktop.MainWindow!.Show();
 
-            // The tray's Quit, as "Restart to update" and the simulator's closing ask for it.
-            var quit = (NativeMenuItem)TrayIcon.GetIcons(app)![0].Menu!.Items[1];
-            quit.Command!.Execute(null);
+        // The tray's Quit, as "Restart to update" and the simulator's closing ask for it.
+        var quit = (NativeMenuItem)TrayIcon.GetIcons(app)![0].Menu!.Items[1];
+        quit.Command!.Execute(null);
 
-            Assert.Equal(1, exits);
-            // The single instance was let go: a new start is the first again.
-            using var next = SingleInstance.TryStart("AlvoTro", () => { });
-            Assert.NotNull(next);
-        }
-        finally
-        {
-            foreach (var (name, value) in saved)
-            {
-                Environment.SetEnvironmentVariable(name, value);
-            }
-        }
+        Assert.Equal(1, exits);
+        // The single instance was let go: a new start is the first again.
+        using var next = SingleInstance.TryStart("AlvoTro", () => { });
+        Assert.NotNull(next);
     }
 }

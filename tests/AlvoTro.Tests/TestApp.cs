@@ -19,3 +19,23 @@ public sealed class TempFolder : IDisposable
     public string File(string name) => System.IO.Path.Combine(Path, name);
     public void Dispose() => Directory.Delete(Path, recursive: true);
 }
+
+/// <summary>Environment variables set for a test, and put back as they were after it.</summary>
+public sealed class EnvironmentScope : IDisposable
+{
+    private readonly Dictionary<string, string?> _saved = [];
+
+    public EnvironmentScope(params (string Name, string? Value)[] variables)
+    {
+        foreach (var (name, value) in variables)
+        {
+            _saved[name] = Environment.GetEnvironmentVariable(name);
+            Environment.SetEnvironmentVariable(name, value);
+        }
+    }
+
+    public void Dispose()
+    {
+        foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
+    }
+}
