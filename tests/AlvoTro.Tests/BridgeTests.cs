@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using AlvoTro.App.Bridges;
 using AlvoTro.Core;
 using AlvoTro.Core.Bridges;
@@ -14,7 +15,7 @@ public class BridgeTests
         public IReadOnlyList<JoystickSnapshot> Read() => Attached;
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void TheAcpScriptGangsTheVolumesAndHoldsTheLitKeysButton()
     {
         using var folder = new TempFolder();
@@ -43,6 +44,14 @@ public class BridgeTests
         Assert.True(again.FenixAcp.RunsFor("Fenix A320"));
         Assert.Equal(["VHF1", "VHF2", "VHF3", "CAB", "INT"], again.FenixAcp.TransmitKeys.Select(FenixAcpConfig.KeyName));
         Assert.Equal(1, again.FenixAcp.VJoyDevice);
+
+        // With no aircraft given, the script runs for none, and the tab says it is not running.
+        settings.FenixAcp.Aircraft = null;
+        host.Tick();
+        Assert.Null(host.Bridge);
+        var view = new BridgeView();
+        view.Show(host);
+        Assert.StartsWith("Not running", view.Status.Text);
     }
 
     [Fact]

@@ -27,6 +27,11 @@ public class StartTests
 
         App.App.StartWithSimulator(false);
         Assert.False(ExeXml.IsRegistered(File.ReadAllText(list)));
+
+        // A blank list is started anew with the entry in it.
+        File.WriteAllText(list, " \n");
+        App.App.StartWithSimulator(true);
+        Assert.True(ExeXml.IsRegistered(File.ReadAllText(list)));
     }
 
     [AvaloniaFact]

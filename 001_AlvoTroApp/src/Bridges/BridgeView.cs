@@ -194,7 +194,7 @@ public sealed class BridgeView : UserControl
         {
             // Trim keeps stray spaces typed around the aircraft title out of the sentence.
             lines.Add(acp.Enabled
-                ? $"Not running: the loaded aircraft is not a {acp.Aircraft.Trim()}."
+                ? $"Not running: the loaded aircraft is not a {acp.Aircraft?.Trim()}."
                 : "Not running: the script is switched off.");
         }
 

@@ -8,7 +8,7 @@ public sealed class FenixAcpConfig
     /// Returns false when disabled, when no aircraft is given, or when Aircraft is blank after
     /// trimming; otherwise it matches as a case-insensitive substring of the given title.
     /// </summary>
-    public bool RunsFor(string? aircraft) => Enabled && aircraft != null && Aircraft!.Trim().Length > 0
+    public bool RunsFor(string? aircraft) => Enabled && aircraft != null && Aircraft?.Trim().Length > 0
         && aircraft.Contains(Aircraft.Trim(), StringComparison.OrdinalIgnoreCase);
     public Dictionary<string, AcpKnob> Knobs { get; set; } = [];
     public Dictionary<string, AcpVolume> Volumes { get; set; } = [];

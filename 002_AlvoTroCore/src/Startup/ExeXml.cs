@@ -151,6 +151,10 @@ public static class ExeXml
 
     private static string? ReadFile(string file)
     {
+        // An empty or blank file has no root to load; its text goes to Read, which starts a new list.
+        var text = File.ReadAllText(file);
+        if (string.IsNullOrWhiteSpace(text))
+            return text;
         // Lets the reader decode files saved in a legacy code page; registering again on each call
         // is harmless.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
