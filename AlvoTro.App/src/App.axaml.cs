@@ -38,14 +38,14 @@ public partial class App : Application
     /// Writes our entry into the simulator's exe.xml, so that it starts the program, or takes it
     /// out; only the simulator folders that exist are touched.
     /// </summary>
-    public static void StartWithSimulator(bool hostRootsPanel)
+    public static void StartWithSimulator(bool register)
     {
         var folders = ExeXml.Folders(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify));
         try
         {
-            ExeXml.Apply(folders, hostRootsPanel ? Environment.ProcessPath : null);
+            ExeXml.Apply(folders, register ? Environment.ProcessPath : null);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException or XmlException)
         {

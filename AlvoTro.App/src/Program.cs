@@ -19,11 +19,11 @@ public static class Program
     {
         ArgumentNullException.ThrowIfNull(args);
 
-        // With the unregister switch, the desktop lifetime is never started; only the simulator
-        // start without the roots panel runs.
+        // With the unregister switch, the desktop lifetime is never started; only our entry is
+        // taken out of the simulator's start list.
         if (args.Contains(UnregisterSwitch))
         {
-            App.StartWithSimulator(hostRootsPanel: false);
+            App.StartWithSimulator(register: false);
         }
         else
         {
