@@ -2,7 +2,7 @@ namespace AlvoTro.Core.Mapping;
 
 // A min/max range an `l_vars.json` input drives its L-Var across over the
 // profile's PSI span (for example: the L-Var is SET between 0 and the
-// profile's max PSI), declared directly in the L-Vision file rather than
+// profile's max PSI), declared directly in the `l_vars.json` file rather than
 // inferred.
 
 /// <summary>

@@ -211,9 +211,9 @@ public static class ProfileFile
 			string? selected = null;
 			// An explicit null is treated like an absent key; any other non-string still fails
 			// through Text.
-			if (root.TryGetProperty("selected", out var element1) && element1.ValueKind is not JsonValueKind.Null)
+			if (root.TryGetProperty("selected", out var selectedElement) && selectedElement.ValueKind is not JsonValueKind.Null)
 			{
-				var name = Text(element1, "selected");
+				var name = Text(selectedElement, "selected");
 				// The stored name comes from the matched profile, not from "selected", so its
 				// casing always agrees with a loaded profile.
 				selected = profiles.FirstOrDefault(profile => string.Equals(profile.Name, name, StringComparison.OrdinalIgnoreCase))?.Name;
@@ -253,10 +253,10 @@ public static class ProfileFile
 			// accepted.
 			var ids = new HashSet<Guid>();
 			var index = 0;
-			foreach (var element1 in value.EnumerateArray())
+			foreach (var panelElement in value.EnumerateArray())
 			{
 				var panelKey = $"{key}.panels[{index}]";
-				var panel = ReadPanel(element1, panelKey);
+				var panel = ReadPanel(panelElement, panelKey);
 				if (!ids.Add(panel.Id))
 				{
 					throw new FormatException($"\"{panelKey}.id\" is used by another panel");
@@ -282,9 +282,9 @@ public static class ProfileFile
 		// A panel without an id gets a fresh one each time the file is loaded. That is fine for a
 		// file someone wrote, and it only matters once panel settings can be remembered on their own.
 		var id = Guid.NewGuid();
-		if (element.TryGetProperty("id", out var element1))
+		if (element.TryGetProperty("id", out var idElement))
 		{
-			if (element1.ValueKind is not JsonValueKind.String || !Guid.TryParse(element1.GetString(), out id))
+			if (idElement.ValueKind is not JsonValueKind.String || !Guid.TryParse(idElement.GetString(), out id))
 			{
 				throw new FormatException($"\"{key}.id\" must be a GUID");
 			}

@@ -1,3 +1,6 @@
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+
 namespace AlvoTro.Core.Updates;
 
 /// <summary>Keeps the program up to date from the feed the installer is built with.</summary>
@@ -50,12 +53,12 @@ public sealed partial class FeedUpdateEngine : IUpdateEngine
         string partial = target + ".part";
         try
         {
-            using (System.Security.Cryptography.SHA512 sha = System.Security.Cryptography.SHA512.Create())
+            using (SHA512 sha = SHA512.Create())
             {
                 // The file is written to a .part name and moved only once its SHA-512 matches the
                 // feed, so a partial or mismatched download never sits under the installer's name.
                 await using (FileStream output = File.Create(partial))
-                await using (System.Security.Cryptography.CryptoStream hashed = new(output, sha, System.Security.Cryptography.CryptoStreamMode.Write))
+                await using (CryptoStream hashed = new(output, sha, CryptoStreamMode.Write))
                 await using (Stream body = await client.GetStreamAsync(file, cancel))
                 {
                     await body.CopyToAsync(hashed, cancel);
@@ -85,12 +88,12 @@ public sealed partial class FeedUpdateEngine : IUpdateEngine
     }
 
     /// <summary>Starts the installer in hand.</summary>
-    public void Install(bool restart)
+    public void Install(bool relaunch)
     {
-        // The restart arguments are appended only when restarting, and trailing space is trimmed
+        // The restart arguments are appended only when relaunching, and trailing space is trimmed
         // when they are empty.
-        if (installer != null) run(installer, restart ? (SilentThenRun + " " + RestartArguments).TrimEnd() : Silent);
+        if (installer != null) run(installer, relaunch ? (SilentThenRun + " " + RestartArguments).TrimEnd() : Silent);
     }
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[A-Za-z0-9][A-Za-z0-9._ -]{0,120}\.exe$")]
-    private static partial System.Text.RegularExpressions.Regex InstallerName();
+    [GeneratedRegex(@"^[A-Za-z0-9][A-Za-z0-9._ -]{0,120}\.exe$")]
+    private static partial Regex InstallerName();
 }
