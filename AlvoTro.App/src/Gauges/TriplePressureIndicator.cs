@@ -92,8 +92,7 @@ public class TriplePressureIndicator : Control {
   /// <summary>Accumulator operating range for the green band; the scale itself runs to 4000.</summary>
   private const double AccumulatorGreenStartPsi = 3000;
   /// <summary>
-  /// The green band runs from 3000 to 3400 on an accumulator scale that runs 0 to 4000; the brake
-  /// arcs and brake ticks also stop at the green start value of 3000.
+  /// The green band runs from 3000 to 3400 on an accumulator scale that runs 0 to 4000.
   /// </summary>
   private const double AccumulatorGreenEndPsi = 3400;
 
@@ -135,11 +134,11 @@ public class TriplePressureIndicator : Control {
   protected override Size MeasureOverride(Size availableSize) {
     // The control is always square. An infinite side takes the finite other, and when both are
     // unbounded it falls back to the 136-unit design size.
-    double e = Math.Min(availableSize.Width, availableSize.Height);
-    if(double.IsInfinity(e)) {
-      e = DesignSize;
+    double side = Math.Min(availableSize.Width, availableSize.Height);
+    if(double.IsInfinity(side)) {
+      side = DesignSize;
     }
-    return new Size(e, e);
+    return new Size(side, side);
   }
 
   /// <summary>The face, scales, bands, ticks and numerals, then the hands, fitted into the control
@@ -154,7 +153,7 @@ public class TriplePressureIndicator : Control {
       context.DrawGeometry(null, TickPen, TickGeometry);
       // Numerals in thousands of psi, inside each scale's ends.
       DrawText(context, "0", PointAt(AccumulatorDial.Pivot, AccumulatorDial.Scale.AngleAt(0), AccumulatorDial.ScaleRadius - 10), 8, NumeralTypeface);
-      DrawText(context, "4", PointAt(AccumulatorDial.Pivot, AccumulatorDial.Scale.AngleAt(4000), AccumulatorDial.ScaleRadius - 10), 8, NumeralTypeface);
+      DrawText(context, "4", PointAt(AccumulatorDial.Pivot, AccumulatorDial.Scale.AngleAt(TriplePressureScale.MaxPsi), AccumulatorDial.ScaleRadius - 10), 8, NumeralTypeface);
       foreach(Dial dial in BrakeDials) {
         for(int thousands = 0; thousands <= 3; thousands++) {
           DrawText(context, thousands.ToString(CultureInfo.InvariantCulture),
@@ -204,11 +203,11 @@ public class TriplePressureIndicator : Control {
   private static StreamGeometry BuildScales() {
     var geometry = new StreamGeometry();
     using(StreamGeometryContext context = geometry.Open()) {
-      AddArc(context, AccumulatorDial, 0, 4000);
+      AddArc(context, AccumulatorDial, 0, TriplePressureScale.MaxPsi);
       foreach(Dial dial in BrakeDials) {
         // Brake arcs run from 1000 to 3000, so with the green band from 0 to 1000 the stroked
         // scale runs from zero to the top with no gap.
-        AddArc(context, dial, 1000, AccumulatorGreenStartPsi);
+        AddArc(context, dial, TriplePressureScale.BrakeGreenEndPsi, TriplePressureScale.MaxBrakePsi);
       }
     }
     return geometry;
@@ -219,9 +218,9 @@ public class TriplePressureIndicator : Control {
     var geometry = new StreamGeometry();
     using(StreamGeometryContext context = geometry.Open()) {
       AddArc(context, AccumulatorDial, AccumulatorGreenStartPsi, AccumulatorGreenEndPsi);
-      const double brakeGreenStartPsi = 0; const double brakeGreenEndPsi = 1000;
+      const double brakeGreenStartPsi = 0;
       foreach(Dial dial in BrakeDials) {
-        AddArc(context, dial, brakeGreenStartPsi, brakeGreenEndPsi);
+        AddArc(context, dial, brakeGreenStartPsi, TriplePressureScale.BrakeGreenEndPsi);
       }
     }
     return geometry;
@@ -233,17 +232,17 @@ public class TriplePressureIndicator : Control {
     var geometry = new StreamGeometry();
     using(StreamGeometryContext context = geometry.Open()) {
       AddTick(context, AccumulatorDial, 0, -4, 0);
-      AddTick(context, AccumulatorDial, 4000, -4, 0);
+      AddTick(context, AccumulatorDial, TriplePressureScale.MaxPsi, -4, 0);
       foreach(Dial dial in BrakeDials) {
         AddTick(context, dial, 0, -3.5, 2.5);
         AddTick(context, dial, BrakeTickPsi, -3.5, 3.5);
-        AddTick(context, dial, 1000, -3.5, 3.5);
+        AddTick(context, dial, TriplePressureScale.BrakeGreenEndPsi, -3.5, 3.5);
         // With 500 psi spacing this adds ticks at 1500, 2000 and 2500; 1000 and 3000 get their
         // own, longer ticks.
-        for(double psi = 1500; psi < AccumulatorGreenStartPsi; psi += BrakeTickPsi) {
+        for(double psi = 1500; psi < TriplePressureScale.MaxBrakePsi; psi += BrakeTickPsi) {
           AddTick(context, dial, psi, 0, 4);
         }
-        AddTick(context, dial, AccumulatorGreenStartPsi, 0, 6);
+        AddTick(context, dial, TriplePressureScale.MaxBrakePsi, 0, 6);
       }
     }
     return geometry;

@@ -83,8 +83,8 @@ public sealed class VJoy : IVirtualJoystick, IDisposable
             }
             _taken = null;
             var status = _status!(wanted);
-            // 0 = owned here already, 1 = free: both are usable.
-            if (status == 0 || (status == 1 && _acquire!(wanted) != 0))
+            // Owned here already, or free: both are usable.
+            if (status == Owned || (status == Free && _acquire!(wanted) != 0))
             {
                 _taken = wanted;
             }

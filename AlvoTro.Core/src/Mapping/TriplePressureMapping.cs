@@ -1,5 +1,6 @@
 namespace AlvoTro.Core.Mapping;
 
+using AlvoTro.Core.Gauges;
 using AlvoTro.Core.Values;
 
 public sealed record TriplePressureMapping(InputMapping Accumulator, InputMapping LeftBrake, InputMapping RightBrake)
@@ -28,12 +29,12 @@ public sealed record TriplePressureMapping(InputMapping Accumulator, InputMappin
             .GroupBy(i => i.mapping.Lvar, StringComparer.Ordinal)
             .Select(group =>
             {
-                var raw = group.Select(i => i.mapping.RawRange(0, 4000)).ToList();
+                var raw = group.Select(i => i.mapping.RawRange(0, TriplePressureScale.MaxPsi)).ToList();
                 return new LvarRange(
                     group.Key,
                     string.Join(", ", group.Select(i => i.name)),
-                    raw.Min(r => r.Item1),
-                    raw.Max(r => r.Item2));
+                    raw.Min(r => r.Minimum),
+                    raw.Max(r => r.Maximum));
             }));
         return ranges.AsReadOnly();
     }

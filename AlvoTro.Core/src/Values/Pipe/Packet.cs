@@ -11,7 +11,7 @@ public sealed class Packet
 
     /// <summary>Writes the identity of the packet, whose length is not yet known.</summary>
     /// <param name="function">The function being called.</param>
-    public Packet(uint function) => U32(0u).U32(6u).U32(0xF0000000u | function).U32(0u);
+    public Packet(uint function) => U32(0u).U32(Protocol).U32(0xF0000000u | function).U32(0u);
 
     /// <summary>Writes an unsigned 32-bit integer.</summary>
     public Packet U32(uint value)

@@ -107,7 +107,7 @@ public sealed class PipeSimTransport : ISimTransport
             if (_requests.Contains((area, index))) return; // Already listening to this: asked for twice, it would get the data twice.
 
             // A float is alone in its own definition, so the simulator sends back four bytes rather than the whole area.
-            uint definition = index < 0 ? Definition(client, 0, 0, TextSize) : Definition(client, (uint)(index + 1), (uint)(index * 4), 4);
+            uint definition = index < 0 ? Definition(client, TextDefinition, 0, TextSize) : Definition(client, (uint)(index + 1), (uint)(index * 4), 4);
             // The request's id is its position in this list, so entries are only ever added until
             // Forget clears them.
             _requests.Add((area, index));
@@ -224,8 +224,8 @@ public sealed class PipeSimTransport : ISimTransport
     {
         Call(_ =>
         {
-            client.Send(Send.AddToDataDefinition(FlightDefinition, "TITLE", "", 9));
-            client.Send(Send.AddToDataDefinition(FlightDefinition, "CAMERA STATE", "Enum", 1));
+            client.Send(Send.AddToDataDefinition(FlightDefinition, "TITLE", "", Send.String256));
+            client.Send(Send.AddToDataDefinition(FlightDefinition, "CAMERA STATE", "Enum", Send.Whole32));
             client.Send(Send.RequestDataOnSimObject(FlightRequest, FlightDefinition, Send.PeriodSecond, Send.FlagChanged));
         });
     }
