@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
 using AlvoTro.App.Bridges;
-using AlvoTro.App;
 using AlvoTro.App.Gauges;
 using AlvoTro.App.Panels;
 using AlvoTro.App.Profiles;
@@ -301,7 +300,7 @@ public partial class MainWindow : Window
         var ready = profile is not null && (_aircraft is null || AircraftMatch.Matches(profile.Aircraft, _aircraft));
         // With no mapping, a closed window or no ready profile, the list is empty and every open
         // panel is closed.
-        var entries = Mapping is not null && !_closed && ready ? SelectedProfile!.Panels : (IReadOnlyList<ProfilePanel>)[];
+        var entries = Mapping is not null && !_closed && ready ? SelectedProfile!.Panels : [];
         // Copied, because closing a panel removes it from Panels.
         foreach (var panel in Panels.Where(p => entries.All(e => e.Id != p.Panel.Id)).ToList())
         {

@@ -37,7 +37,7 @@ public sealed class BridgeHost : IDisposable {
     ArgumentNullException.ThrowIfNull(settings);
     // Real WinMM and vJoy access is used only on Windows with a live source; the simulated source
     // gets idle adapters.
-    if(OperatingSystem.IsWindows() && source is not Core.Values.SimulatedValueSource) {
+    if(OperatingSystem.IsWindows() && source is not SimulatedValueSource) {
       return new BridgeHost(source, settings, settingsPath, new WinMmJoysticks(), trigger: null,
         new VJoy(() => settings.FenixAcp.VJoyDevice));
     }

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using AlvoTro.Core.Bridges;
@@ -25,7 +27,7 @@ public sealed class BridgeView : UserControl
     public TextBox Aircraft { get; } = new() { Width = 240, Watermark = "Part of the aircraft's title" };
 
     private readonly StackPanel _rows = new() { Spacing = 12 };
-    private readonly WrapPanel _keys = new() { Orientation = global::Avalonia.Layout.Orientation.Horizontal };
+    private readonly WrapPanel _keys = new() { Orientation = Orientation.Horizontal };
 
     /// <summary>The check boxes of the transmission keys that are linked.</summary>
     public IReadOnlyList<CheckBox> Keys => [.. _keys.Children.OfType<CheckBox>()];
@@ -85,9 +87,9 @@ public sealed class BridgeView : UserControl
         // Tunnel routing lets the handler see the press before the button handles it itself and
         // marks it handled, which would keep a bubbling handler from running.
         HoldTrigger.AddHandler(Avalonia.Input.InputElement.PointerPressedEvent,
-            (_, _) => Hold(true), global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
+            (_, _) => Hold(true), RoutingStrategies.Tunnel);
         HoldTrigger.AddHandler(Avalonia.Input.InputElement.PointerReleasedEvent,
-            (_, _) => Hold(false), global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
+            (_, _) => Hold(false), RoutingStrategies.Tunnel);
 
         // Four refreshes a second on background priority, so status polling yields to input and
         // rendering.
@@ -109,13 +111,13 @@ public sealed class BridgeView : UserControl
                     "lit, for the keys that are linked.",
                     new StackPanel
                     {
-                        Orientation = global::Avalonia.Layout.Orientation.Horizontal, Spacing = 12,
-                        Children = { new TextBlock { Text = "Aircraft", VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center }, Aircraft },
+                        Orientation = Orientation.Horizontal, Spacing = 12,
+                        Children = { new TextBlock { Text = "Aircraft", VerticalAlignment = VerticalAlignment.Center }, Aircraft },
                     },
                     new StackPanel
                     {
-                        Orientation = global::Avalonia.Layout.Orientation.Horizontal, Spacing = 12,
-                        Children = { new TextBlock { Text = "Transmission keys linked", VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center }, _keys },
+                        Orientation = Orientation.Horizontal, Spacing = 12,
+                        Children = { new TextBlock { Text = "Transmission keys linked", VerticalAlignment = VerticalAlignment.Center }, _keys },
                     },
                     Status, LearnTrigger, _simulated),
                 Script(FuelSync, "EFB fuel to GSX",
@@ -248,8 +250,8 @@ public sealed class BridgeView : UserControl
             Spacing = 12,
             Children =
             {
-                new StackPanel { Orientation = global::Avalonia.Layout.Orientation.Horizontal, Spacing = 16,
-                    Children = { enabled, new TextBlock { Text = name, FontWeight = FontWeight.SemiBold, VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center } } },
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 16,
+                    Children = { enabled, new TextBlock { Text = name, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center } } },
                 new TextBlock { Text = does, TextWrapping = TextWrapping.Wrap, Opacity = 0.6 },
             },
         };

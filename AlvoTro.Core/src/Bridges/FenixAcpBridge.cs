@@ -1,4 +1,5 @@
 using System.Linq;
+using AlvoTro.Core.Values;
 
 namespace AlvoTro.Core.Bridges;
 
@@ -7,8 +8,8 @@ namespace AlvoTro.Core.Bridges;
 /// key followed, and a trigger button held on a virtual joystick button while pressed.
 /// </summary>
 public sealed class FenixAcpBridge(
-    AlvoTro.Core.Values.IValueSource values,
-    AlvoTro.Core.Values.ISimCommands sim,
+    IValueSource values,
+    ISimCommands sim,
     IButtonSource trigger,
     IVirtualJoystick joystick,
     FenixAcpConfig config)
